@@ -1,0 +1,9 @@
+namespace SolbeZa.Core.WebSocket;
+
+public enum WebSocketServerType
+{
+    Main,
+    Sync,
+    Photos,
+    Files
+}
