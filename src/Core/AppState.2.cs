@@ -12,15 +12,10 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using SolbeZa.Core.Discovery;
-using SolbeZa.Core.Files;
-using SolbeZa.Core.Notifications;
 using SolbeZa.Core.P2P;
 using SolbeZa.Core.Photos;
-using SolbeZa.Core.Telephony;
 using SolbeZa.Core.Util;
 using SolbeZa.Core.WebSocket;
-using SolbeZa.Features.MultiDevice;
 using SolbeZa.Models;
 using WpfApplication = System.Windows.Application;
 using WpfClipboard = System.Windows.Clipboard;
@@ -135,11 +130,11 @@ public sealed partial class AppState : INotifyPropertyChanged
                     return;
 
                 IsLoadingPhotos = true;
-                RequestAlbumPhotos(albumId, forceRefresh: false);
+                RequestAlbumPhotos(albumId, allowCachedVersion: true);
             }
             else
             {
-                RequestAlbumPhotos(albumId, forceRefresh: false);
+                RequestAlbumPhotos(albumId, allowCachedVersion: true);
             }
 
             return;
@@ -156,7 +151,7 @@ public sealed partial class AppState : INotifyPropertyChanged
         {
             // Very first metadata sync for an empty album.
             PhotosCacheManager.Instance.SaveAlbumVersion(albumId, string.Empty);
-            RequestAlbumPhotos(albumId, forceRefresh: false);
+            RequestAlbumPhotos(albumId, allowCachedVersion: true);
             return;
         }
 

@@ -12,26 +12,10 @@ using System.Threading.Tasks;
 using System.Timers;
 using System.Runtime.InteropServices;
 using SolbeZa.Models;
-using SolbeZa.Core.Calls;
-using SolbeZa.Core.Contacts;
-using SolbeZa.Core.DeviceScanner;
 using SolbeZa.Core.Photos;
-using SolbeZa.Core.Extensions;
-using SolbeZa.Core.Transfers;
-using SolbeZa.Properties;
 using SolbeZa.Core.Util;
 using SolbeZa.Core.WebSocket;
-using SolbeZa.Core.Mirroring;
-using SolbeZa.Core.MusicPlayer;
-using SolbeZa.Core.Clipboard;
-using SolbeZa.Core.Sms;
-using SolbeZa.Core.DesktopPhone;
-using SolbeZa.Core.Applications;
 using SolbeZa.Core.P2P;
-using SolbeZa.Core.P2P.Media;
-using SolbeZa.Core.FileTransfer;
-using SolbeZa.Core.WebServer;
-using FileBookmark = SolbeZa.Core.FileTransfer.BookmarkEntry;
 
 namespace SolbeZa.Core;
 

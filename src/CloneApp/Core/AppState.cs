@@ -1,9 +1,6 @@
-using SolbeZa.Core.Notifications;
 using SolbeZa.Core.Photos;
-using SolbeZa.Core.Sms;
 using SolbeZa.Core.WebSocket;
 using SolbeZa.Models;
-using Fleck;
 using QRCoder;
 using System;
 using System.Collections.Concurrent;

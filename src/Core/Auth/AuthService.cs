@@ -17,7 +17,7 @@ public sealed class AuthService
     public static readonly AuthService Instance = new();
 
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
-    private const string BaseUrl = "https://sync-service.example/api";
+    internal static string BaseUrl => SettingsStore.Get("apiBaseUrl") ?? "https://sync-service.example/api";
     private const string Platform = "windows";
     private const string GoogleRefreshTokenKey = "authGoogleRefreshToken";
     private static readonly TimeSpan TokenRefreshSkew = TimeSpan.FromMinutes(1);

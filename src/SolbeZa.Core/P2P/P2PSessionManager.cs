@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Net;
 using System.Text.Json;
 using SolbeZa.Core.Auth;
-using SolbeZa.Core.Sync;
 using SolbeZa.Core.Util;
 using SolbeZa.Core.WebSocket;
 using SIPSorcery.Net;

@@ -12,7 +12,7 @@ namespace SolbeZa.Core.P2P;
 /// </summary>
 public sealed class SignalingClient : INotifyPropertyChanged, IAsyncDisposable
 {
-    private const string ServerHost = "signaling.example";
+    private static string SignalingBaseUrl => SettingsStore.Get("signalingBaseUrl") ?? "wss://signaling.example";
     private const int HeartbeatSec = 25;
     private const int OutgoingIceSendIntervalMs = 20;
     private const long OutgoingIceDedupTtlMs = 10_000;
@@ -195,7 +195,7 @@ public sealed class SignalingClient : INotifyPropertyChanged, IAsyncDisposable
             }
 
             var socket = new ClientWebSocket();
-            var builder = new UriBuilder("wss", ServerHost, -1, $"/api/signaling/ws/{_deviceId}")
+            var builder = new UriBuilder($"{SignalingBaseUrl}/api/signaling/ws/{_deviceId}")
             {
                 Query = $"token={Uri.EscapeDataString(authToken)}&protocol_version=1"
             };
@@ -497,7 +497,7 @@ public sealed class SignalingClient : INotifyPropertyChanged, IAsyncDisposable
 
     private async Task<string?> ResolveCurrentAuthTokenAsync(bool forceRefresh = false)
     {
-        var (storedToken, _) = AuthService.Instance.LoadSession();
+        var (storedToken, _, _) = AuthService.Instance.LoadSession();
         if (!string.IsNullOrWhiteSpace(storedToken) &&
             !string.Equals(storedToken, _authToken, StringComparison.Ordinal))
         {

@@ -38,6 +38,35 @@ public class IceServersResponse
     }
 }
 
+// --- Signaling messages ---
+
+public class SignalingIncoming
+{
+    [JsonPropertyName("type")]
+    public string? Type { get; set; }
+
+    [JsonPropertyName("source_device_id")]
+    public int? SourceDeviceId { get; set; }
+
+    [JsonPropertyName("payload")]
+    public JsonElement? Payload { get; set; }
+}
+
+public class SignalingOutgoing
+{
+    [JsonPropertyName("type")]
+    public string Type { get; set; } = "";
+
+    [JsonPropertyName("target_device_id")]
+    public int? TargetDeviceId { get; set; }
+
+    [JsonPropertyName("payload")]
+    public object? Payload { get; set; }
+
+    [JsonPropertyName("timestamp")]
+    public string Timestamp { get; set; } = "";
+}
+
 // --- P2PConnection model ---
 
 public class P2PConnection

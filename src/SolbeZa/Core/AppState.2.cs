@@ -2,9 +2,7 @@ using SolbeZa.Models;
 using SolbeZa.Core.WebSocket;
 using SolbeZa.Core.Util;
 using SolbeZa.Core.P2P;
-using SolbeZa.Core.Mdns;
 using SolbeZa.Core.Photos;
-using SolbeZa.Core.Notifications;
 using System;
 using System.Linq;
 using System.Collections.Concurrent;
@@ -372,6 +370,27 @@ namespace SolbeZa.Core
                 _p2pUiDisconnectClearCts.Cancel();
                 _p2pUiDisconnectClearCts = null;
             }
+        }
+
+        // Peer id → when its P2P link went down (set and cleared by the OnConnectionStateChanged handler).
+        private readonly ConcurrentDictionary<int, DateTime> _p2pDisconnectedPeerIds = new();
+
+        private ConnectedDeviceState? GetConnectedDeviceStateByP2PPeerId(int peerId)
+        {
+            if (P2PSessionManager.Instance.GetConnectionState(peerId) != P2PSessionState.Connected)
+                return null;
+
+            return _connectedDeviceItemsSource.FirstOrDefault(state => state.P2PDeviceId == peerId);
+        }
+
+        private static void RunOnUiThread(Action action)
+        {
+            Application.Current?.Dispatcher.BeginInvoke(action);
+        }
+
+        private void ClearSyncedData(int peerId)
+        {
+            RemoveConnectedDeviceState(GetDeviceKeyForPeer(peerId));
         }
 
         public void ClearNotifications()

@@ -2,16 +2,11 @@ using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using SolbeZa.Core.Auth;
-using SolbeZa.Core.Auth.Subscriptions;
 using SolbeZa.Core.P2P;
-using SolbeZa.Core.Pairing;
 using SolbeZa.Core.WebSocket;
 using SolbeZa.Models;
 using System.Windows.Threading;
-using SolbeZa.Features.Files;
 using SolbeZa.Core.Util;
-using SolbeZa.Core.PairQr;
-using SolbeZa.Core.Win32;
 
 namespace SolbeZa.Core;
 

@@ -11,14 +11,10 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
-using SolbeZa.Core.Notifications;
 using SolbeZa.Core.P2P;
 using SolbeZa.Core.Photos;
-using SolbeZa.Core.Security;
-using SolbeZa.Core.Sms;
 using SolbeZa.Core.Util;
 using SolbeZa.Core.WebSocket;
-using SolbeZa.Localization;
 using SolbeZa.Models;
 
 namespace SolbeZa.Core {
@@ -42,7 +38,7 @@ namespace SolbeZa.Core {
 
         // Album photos chunking: collect photo items from multiple chunks before updating UI
         private readonly Dictionary<string, List<PhotoItem>> _albumPhotoChunks = new();
-        private readonly Dictionary<string, (string DeviceKey, List<PhotoItem> Photos)> _albumPhotoMetadataCache = new(StringComparer.Ordinal);
+        private readonly Dictionary<string, (string? Version, List<PhotoItem> Photos)> _albumPhotoMetadataCache = new(StringComparer.Ordinal);
         private readonly HashSet<string> _albumThumbnailPreloadInFlight = new();
         private readonly HashSet<string> _albumPreviewRefreshPending = new();
 
@@ -57,7 +53,7 @@ namespace SolbeZa.Core {
 
         // Chunked message protocol: buffer partial pieces keyed by msgId, fire when count == total.
         // Value tuple: (chunk data list, expected total)
-        private readonly Dictionary<string, (List<string> Chunks, int Total)> _p2pChunks = new();
+        private readonly Dictionary<string, (List<string> parts, int Total)> _p2pChunks = new();
 
 
 
@@ -93,6 +89,7 @@ namespace SolbeZa.Core {
                     switch (state) {
                         case P2PSessionState.Connected: {
                             CancelPendingP2PUiDisconnectClear();
+                            _p2pDisconnectedPeerIds.TryRemove(peerId, out _);
                             EnsureP2PDevice(peerId);
                             var deviceKey = GetDeviceKeyForPeer(peerId);
                             var peerState = TryGetConnectedDeviceState(deviceKey);
@@ -107,6 +104,7 @@ namespace SolbeZa.Core {
                         }
                         case P2PSessionState.Disconnected:
                         case P2PSessionState.Failed: {
+                            _p2pDisconnectedPeerIds[peerId] = DateTime.Now;
                             // Clear the P2P device when the peer goes away
                             bool otherP2P = SolbeZa.Core.P2P.P2PSessionManager.Instance.Connections
                                 .Any(kv => kv.Key != peerId && kv.Value.State == SolbeZa.Core.P2P.P2PSessionState.Connected);
@@ -217,6 +215,7 @@ namespace SolbeZa.Core {
                 });
             };
             WebSocketServerManager.Instance.OnMessageReceived += HandleMessage;
+            WebSocketServerManager.Instance.ResolveP2PPeer = TryGetP2PPeerIdForDeviceKey;
             WebSocketServerManager.Instance.OnDeviceChannelBound += (serverType, deviceKey) => {
                 if (serverType != WebSocketServerType.Sync) {
                     return;
@@ -239,7 +238,7 @@ namespace SolbeZa.Core {
                     if (state != null) {
                         // Don't remove P2P-only connections on a WS disconnect.
                         if (!state.P2PDeviceId.HasValue) {
-                            RemoveConnectedDeviceState(deviceKey, preferred: null);
+                            RemoveConnectedDeviceState(deviceKey, preserveReplacement: null);
                         }
                     }
                 });
@@ -252,7 +251,7 @@ namespace SolbeZa.Core {
                             .Any(kv => kv.Value.State == P2PSessionState.Connected);
                         if (CurrentConnectionType == ConnectionType.P2P && p2pActive) return;
                         foreach (var deviceKey in _connectedDeviceItemsSource.Where(state => !state.P2PDeviceId.HasValue).Select(s => s.DeviceKey).ToArray()) {
-                            RemoveConnectedDeviceState(deviceKey, preferred: null);
+                            RemoveConnectedDeviceState(deviceKey, preserveReplacement: null);
                         }
                         if (ActiveDeviceState != null) {
                             CurrentConnectionType = ConnectionType.None;

@@ -1,0 +1,5 @@
+namespace SolbeZa;
+
+public partial class App : System.Windows.Application
+{
+}

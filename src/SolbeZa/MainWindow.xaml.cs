@@ -1,0 +1,6 @@
+namespace SolbeZa;
+
+public partial class MainWindow : System.Windows.Window
+{
+    public MainWindow() => InitializeComponent();
+}
