@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace SolbeZa.Views;
+
+public partial class HelpView : UserControl
+{
+    public HelpView() => InitializeComponent();
+}
