@@ -1,0 +1,55 @@
+using System.Collections.Concurrent;
+using System.Text;
+using System.Text.Json;
+using SolbeZa.Core.Auth;
+using SolbeZa.Core.P2P;
+using SolbeZa.StubPhone;
+
+namespace SolbeZa.Tests;
+
+public class P2PTests
+{
+    [Fact]
+    public async Task PcAndPhoneMeetOverP2PAndPart()
+    {
+        var backend = await TestBackend.GetAsync();
+        var p2p = P2PSessionManager.Instance;
+        var opened = new ConcurrentDictionary<string, bool>();
+        var received = new ConcurrentQueue<string>();
+        var requestSeen = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<int, string> onOpened = (_, label) => opened[label] = true;
+        Action<int, string, byte[]> onData = (_, _, bytes) => received.Enqueue(Encoding.UTF8.GetString(bytes));
+        p2p.OnDataChannelOpened += onOpened;
+        p2p.OnDataReceived += onData;
+        var phone = new Phone();
+        phone.OnMessage += (type, _) => { if (type == "requestSmsHistory") requestSeen.TrySetResult(); };
+        try
+        {
+            await phone.ConnectP2PAsync(backend.ApiBaseUrl, backend.SignalingBaseUrl, backend.Email, backend.Password);
+            var (token, deviceId, _) = AuthService.Instance.LoadSession();
+            await p2p.EnableAsync(deviceId, token!);
+
+            await TestBackend.WaitUntil(() => p2p.GetConnectionsSnapshot().Any(c => c.State == P2PSessionState.Connected));
+            var phoneId = p2p.GetConnectionsSnapshot().First(c => c.State == P2PSessionState.Connected).DeviceId;
+            Assert.Equal(SignalingState.Connected, p2p.SignalingState);
+            Assert.Contains(phoneId, p2p.OnlineDevices);
+            Assert.Equal("android", p2p.DevicePlatforms[phoneId]);
+            await TestBackend.WaitUntil(() => opened.Count == 4);
+            await TestBackend.WaitUntil(() => received.Any(json => JsonDocument.Parse(json).RootElement.GetProperty("type").GetString() == "device"));
+
+            p2p.SendData(phoneId, "sync", """{"type":"requestSmsHistory","data":null}"""u8.ToArray());
+            await requestSeen.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+            p2p.DisconnectFrom(phoneId);
+            Assert.Equal(P2PSessionState.Idle, p2p.GetConnectionState(phoneId));
+            await TestBackend.WaitUntil(() => !phone.IsP2PConnected);
+        }
+        finally
+        {
+            p2p.OnDataChannelOpened -= onOpened;
+            p2p.OnDataReceived -= onData;
+            await p2p.DisableAsync();
+            await phone.DisposeAsync();
+        }
+    }
+}
