@@ -126,6 +126,7 @@ public sealed class WebSocketServerManager
         var stream = tcp.GetStream();
         System.Net.WebSockets.WebSocket socket;
         string deviceKey;
+        byte[] upgrade;
         try
         {
             // The HTTP upgrade: "GET /?androidId=… HTTP/1.1" with its Sec-WebSocket-Key.
@@ -145,8 +146,8 @@ public sealed class WebSocketServerManager
                 return;
             }
             var accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(wsKey + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
-            await stream.WriteAsync(Encoding.ASCII.GetBytes(
-                $"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {accept}\r\n\r\n"));
+            upgrade = Encoding.ASCII.GetBytes(
+                $"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {accept}\r\n\r\n");
 
             var query = HttpUtility.ParseQueryString(new Uri("http://phone" + lines[0].Split(' ')[1]).Query);
             deviceKey = query["androidId"] ?? ((IPEndPoint)tcp.Client.RemoteEndPoint!).Address.ToString();
@@ -158,7 +159,10 @@ public sealed class WebSocketServerManager
             return;
         }
 
-        var client = new Client(socket);
+        // The channel is registered before the upgrade is answered, so it can be reached as soon as the phone
+        // sees it open; what is sent to it meanwhile waits for the answer.
+        var upgraded = new TaskCompletionSource();
+        var client = new Client(socket, upgraded.Task);
         var firstPhone = _clients.IsEmpty;
         if (_clients.TryGetValue((server, deviceKey), out var previous))
             previous.Socket.Abort();
@@ -169,6 +173,8 @@ public sealed class WebSocketServerManager
 
         try
         {
+            await stream.WriteAsync(upgrade);
+            upgraded.SetResult();
             var buffer = new byte[64 * 1024];
             using var message = new MemoryStream();
             while (socket.State == WebSocketState.Open)
@@ -192,6 +198,7 @@ public sealed class WebSocketServerManager
         }
         finally
         {
+            upgraded.TrySetResult();
             socket.Dispose();
             if (_clients.TryRemove(new KeyValuePair<(WebSocketServerType, string), Client>((server, deviceKey), client)))
             {
@@ -213,9 +220,9 @@ public sealed class WebSocketServerManager
         OnMessageReceived?.Invoke(message.Type, message.Data is JsonElement data ? data : null, deviceKey);
     }
 
-    private sealed class Client(System.Net.WebSockets.WebSocket socket)
+    private sealed class Client(System.Net.WebSockets.WebSocket socket, Task upgraded)
     {
-        private Task _tail = Task.CompletedTask;
+        private Task _tail = upgraded;
 
         public System.Net.WebSockets.WebSocket Socket => socket;
 
