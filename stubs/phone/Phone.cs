@@ -45,8 +45,6 @@ public sealed class Phone : IAsyncDisposable
     /// <summary>The working copy of the files tree: what the phone shows as /storage/emulated/0.</summary>
     public string FilesRoot { get; }
     public bool IsP2PConnected { get; private set; }
-    public string? Clipboard { get; private set; }
-    public JsonElement? MacInfo { get; private set; }
     /// <summary>Raised for every message the PC sends: (type, data).</summary>
     public event Action<string, JsonElement?>? OnMessage;
 
@@ -447,8 +445,7 @@ public sealed class Phone : IAsyncDisposable
                     await Done();
                     break;
                 }
-                case "clipboardUpdate": Clipboard = S("text"); Log($"clipboard: {Clipboard}"); break;
-                case "macInfo": MacInfo = d; break;
+                case "clipboardUpdate": case "macInfo": break; // logged as they arrive
                 case "disconnectRequest": Close(); break;
                 default: Log($"{type} is not known here; ignored"); break;
             }
