@@ -667,12 +667,16 @@ public sealed partial class AppState : INotifyPropertyChanged
     }
     
     private void HandleMessage(string type, JsonElement? data, string? contextDeviceKey = null)
+        => HandleMessage(type, data, () => contextDeviceKey);
+
+    // A P2P peer's device key is looked up when the message is applied: its "device" message re-keys its state.
+    private void HandleMessage(string type, JsonElement? data, Func<string?> contextDeviceKey)
     {
         System.Windows.Application.Current?.Dispatcher.BeginInvoke(() =>
         {
             try
             {
-                _scopedDeviceState = ResolveIncomingState(type, data, contextDeviceKey);
+                _scopedDeviceState = ResolveIncomingState(type, data, contextDeviceKey());
                 DispatchMessage(type, data);
             }
             catch (Exception ex)

@@ -456,7 +456,7 @@ namespace SolbeZa.Core
                 JsonElement? dataEl = doc.RootElement.TryGetProperty("data", out var dEl) ? dEl : null;
 
                 // Visszadobjuk a normál HandleMessage-be
-                HandleMessage(type, dataEl, GetDeviceKeyForPeer(peerId));
+                HandleMessage(type, dataEl, () => GetDeviceKeyForPeer(peerId));
             }
             catch (Exception ex)
             {

@@ -78,7 +78,7 @@ namespace SolbeZa.Core {
                     }
                     var type = doc.RootElement.TryGetProperty("type", out var tp) ? tp.GetString() ?? "" : "";
                     JsonElement? data = doc.RootElement.TryGetProperty("data", out var dp) ? dp : null;
-                    HandleMessage(type, data, GetDeviceKeyForPeer(peerId));
+                    HandleMessage(type, data, () => GetDeviceKeyForPeer(peerId));
                 }
                 catch (Exception) { }
             };
