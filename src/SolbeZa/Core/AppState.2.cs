@@ -175,6 +175,8 @@ namespace SolbeZa.Core
 
         private async Task RequestInitialSyncForDeviceAsync(string? deviceKey, bool force = false, int initialDelayMs = 2000)
         {
+            if (initialDelayMs > 0)
+                await Task.Delay(initialDelayMs);
             var state = TryGetConnectedDeviceState(deviceKey);
             if (state?.Device == null)
             {
@@ -188,8 +190,6 @@ namespace SolbeZa.Core
 
             state.HasRequestedInitialSync = true;
 
-            if (initialDelayMs > 0)
-                await Task.Delay(initialDelayMs);
             SendMessageToDevice("requestCallHistory", null, WebSocketServerType.Sync, state.DeviceKey);
 
             await Task.Delay(500);

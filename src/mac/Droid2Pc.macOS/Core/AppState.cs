@@ -361,6 +361,7 @@ namespace SolbeZa.Core {
             if (isNewConnection) {
                 state.ConnectionTimeMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 state.DismissedNotificationIds.Clear();
+                _ = RequestInitialSyncForDeviceAsync(state.DeviceKey);
                 AnalyticsManager.Instance.LogDeviceConnected(device.Name ?? "unknown", state.ConnectionType == ConnectionType.P2P ? "p2p" : "websocket");
                 if (SelectedTab == TabIdentifier.Qr) {
                     SelectedTab = TabIdentifier.Notifications;
