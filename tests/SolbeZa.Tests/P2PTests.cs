@@ -1,9 +1,11 @@
 using System.Collections.Concurrent;
+using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using SolbeZa.Core.Auth;
 using SolbeZa.Core.P2P;
 using SolbeZa.StubPhone;
+using SIPSorcery.Net;
 
 namespace SolbeZa.Tests;
 
@@ -50,6 +52,47 @@ public class P2PTests
             p2p.OnDataReceived -= onData;
             await p2p.DisableAsync();
             await phone.DisposeAsync();
+        }
+    }
+
+    [Fact]
+    public async Task AnOfferWithNoSessionInTheMakingIsDroppedNotAnsweredLater()
+    {
+        var backend = await TestBackend.GetAsync();
+        var p2p = P2PSessionManager.Instance;
+        var phoneId = await TestBackend.LinkDeviceAsync("android", "Offer test phone");
+        using var phone = new ClientWebSocket();
+        var inbox = new ConcurrentQueue<string?>();
+        try
+        {
+            var (token, deviceId, _) = AuthService.Instance.LoadSession();
+            await p2p.EnableAsync(deviceId, token!);
+            await TestBackend.WaitUntil(() => p2p.SignalingState == SignalingState.Connected);
+            await phone.ConnectAsync(new Uri($"{backend.SignalingBaseUrl}/api/signaling/ws/{phoneId}?token={backend.Token}"), default);
+            _ = Task.Run(async () =>
+            {
+                var buffer = new byte[64 * 1024];
+                while (true)
+                {
+                    var result = await phone.ReceiveAsync(buffer, default);
+                    inbox.Enqueue(JsonDocument.Parse(buffer.AsMemory(0, result.Count)).RootElement.GetProperty("type").GetString());
+                }
+            });
+            await TestBackend.WaitUntil(() => p2p.OnlineDevices.Contains(phoneId));
+            Task Signal(string type, object payload) => phone.SendAsync(JsonSerializer.SerializeToUtf8Bytes(
+                new { type, target_device_id = deviceId, payload }), WebSocketMessageType.Text, true, default);
+
+            // An offer left over from an earlier session, then the phone starts a new one as initiator of the key exchange.
+            await Signal("offer", new { sdp = new RTCPeerConnection().createOffer().sdp });
+            await Signal("key_exchange", new { session_public_key = P2PKeyManager.GenerateSessionKeyPair().PublicKeyHex });
+            await TestBackend.WaitUntil(() => inbox.Contains("key_exchange_response")
+                && p2p.Connections.TryGetValue(phoneId, out var c) && c.PeerConnection != null);
+            await Task.Delay(500);
+            Assert.DoesNotContain("answer", inbox);
+        }
+        finally
+        {
+            await p2p.DisableAsync();
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Globalization;
 using System.Net;
@@ -16,10 +17,10 @@ public sealed class P2PSessionManager : INotifyPropertyChanged
     public static readonly P2PSessionManager Instance = new();
 
     private readonly SignalingClient _signaling = new();
-    private readonly Dictionary<int, P2PConnection> _connections = new();
-    private readonly Dictionary<int, P256.SessionKeyPair> _pendingKeys = new();
-    private readonly Dictionary<int, CancellationTokenSource> _disconnectTimers = new();
-    private readonly Dictionary<int, CancellationTokenSource> _reconnectTimers = new();
+    private readonly ConcurrentDictionary<int, P2PConnection> _connections = new();
+    private readonly ConcurrentDictionary<int, P256.SessionKeyPair> _pendingKeys = new();
+    private readonly ConcurrentDictionary<int, CancellationTokenSource> _disconnectTimers = new();
+    private readonly ConcurrentDictionary<int, CancellationTokenSource> _reconnectTimers = new();
     private int _deviceId;
     private string _token = "";
     private bool _isEnabled;
@@ -427,7 +428,7 @@ public sealed class P2PSessionManager : INotifyPropertyChanged
         if (!_pendingKeys.TryGetValue(from, out var pendingKeyPair) || pendingKeyPair == null) return;
         var remotePubKeyDer = Convert.FromHexString(remotePubKeyHex);
         var sessionKey = DeriveSessionKey(pendingKeyPair.Ecdh, remotePubKeyDer);
-        _pendingKeys.Remove(from);
+        _pendingKeys.TryRemove(from, out _);
 
         var conn = EnsureConnection(from);
         conn.SessionKey = sessionKey;
@@ -632,6 +633,7 @@ public sealed class P2PSessionManager : INotifyPropertyChanged
         // ConnectTo might not have created PC yet - retry after short delay
         if (!_connections.TryGetValue(from, out var conn) || conn.PeerConnection == null)
         {
+            if (conn?.State != P2PSessionState.Negotiating) return; // no peer connection is being created
             _ = Task.Run(async () =>
             {
                 await Task.Delay(100);
@@ -869,12 +871,7 @@ public sealed class P2PSessionManager : INotifyPropertyChanged
 
     private P2PConnection EnsureConnection(int deviceId)
     {
-        if (!_connections.TryGetValue(deviceId, out var conn))
-        {
-            conn = new P2PConnection { DeviceId = deviceId, State = P2PSessionState.Idle };
-            _connections[deviceId] = conn;
-        }
-        return conn;
+        return _connections.GetOrAdd(deviceId, id => new P2PConnection { DeviceId = id, State = P2PSessionState.Idle });
     }
 
     private bool IsCurrentPeerConnection(int deviceId, RTCPeerConnection peerConnection)
@@ -893,8 +890,7 @@ public sealed class P2PSessionManager : INotifyPropertyChanged
     private void CloseConnection(int deviceId, bool scheduleReconnect = true, TimeSpan? reconnectDelay = null)
     {
         CancelDisconnectTimer(deviceId);
-        if (!_connections.TryGetValue(deviceId, out var conn)) return;
-        _connections.Remove(deviceId);
+        if (!_connections.TryRemove(deviceId, out var conn)) return;
         if (conn.PeerConnection != null) conn.PeerConnection.close();
         conn.PeerConnection = null;
         OnConnectionStateChanged?.Invoke(deviceId, P2PSessionState.Disconnected);
@@ -937,8 +933,7 @@ public sealed class P2PSessionManager : INotifyPropertyChanged
             }
             finally
             {
-                if (_disconnectTimers.TryGetValue(deviceId, out var current) && current == cts)
-                    _disconnectTimers.Remove(deviceId);
+                _disconnectTimers.TryRemove(KeyValuePair.Create(deviceId, cts));
                 cts.Dispose();
             }
         });
@@ -946,7 +941,7 @@ public sealed class P2PSessionManager : INotifyPropertyChanged
 
     private void CancelDisconnectTimer(int deviceId)
     {
-        if (_disconnectTimers.Remove(deviceId, out var cts))
+        if (_disconnectTimers.TryRemove(deviceId, out var cts))
         {
             cts.Cancel();
             cts.Dispose();
@@ -998,8 +993,7 @@ public sealed class P2PSessionManager : INotifyPropertyChanged
             }
             finally
             {
-                if (_reconnectTimers.TryGetValue(deviceId, out var current) && current == cts)
-                    _reconnectTimers.Remove(deviceId);
+                _reconnectTimers.TryRemove(KeyValuePair.Create(deviceId, cts));
                 cts.Dispose();
             }
         });
@@ -1014,7 +1008,7 @@ public sealed class P2PSessionManager : INotifyPropertyChanged
 
     private void CancelReconnectTimer(int deviceId)
     {
-        if (_reconnectTimers.Remove(deviceId, out var cts))
+        if (_reconnectTimers.TryRemove(deviceId, out var cts))
         {
             cts.Cancel();
             cts.Dispose();
