@@ -34,7 +34,7 @@ namespace SolbeZa.Core.Util
         {
             var area = SystemParameters.WorkArea;
             win.Left = area.Right  - win.Width  - 14;
-            win.Top  = area.Bottom - win.Height - 14;
+            win.SizeChanged += (_, e) => win.Top = area.Bottom - e.NewSize.Height - 14;
             win.Show();
 
             var timer = new System.Windows.Threading.DispatcherTimer

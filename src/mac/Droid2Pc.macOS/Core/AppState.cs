@@ -187,7 +187,7 @@ namespace SolbeZa.Core {
                         while (File.Exists(destPath)) destPath = Path.Combine(downloadsPath, $"{name} ({i++}){ext}");
                     }
                     try { File.Copy(tempPath, destPath); }
-                    catch (Exception) { }
+                    catch (Exception ex) { FileOperationMessage = $"Could not save {fileName}: {ex.Message} It stays at {tempPath}"; return; }
                     try { if (File.Exists(tempPath)) File.Delete(tempPath); } catch { }
                     WindowsNotificationService.ShowFileReceived(fileName, destPath);
                 });
