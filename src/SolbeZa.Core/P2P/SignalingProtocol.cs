@@ -79,7 +79,7 @@ public class P2PConnection
     public string? DevicePlatform { get; set; }
     public P2PConnectionSubType SubType { get; set; }
     public SIPSorcery.Net.RTCPeerConnection? PeerConnection { get; set; }
-    public Dictionary<string, SIPSorcery.Net.RTCDataChannel> DataChannels { get; set; } = new();
+    public System.Collections.Concurrent.ConcurrentDictionary<string, SIPSorcery.Net.RTCDataChannel> DataChannels { get; set; } = new();
     public int IceRestartAttempts { get; set; }
     public bool IceRestartInProgress { get; set; }
 }
