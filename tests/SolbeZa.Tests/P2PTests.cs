@@ -63,11 +63,11 @@ public class P2PTests
         var phoneId = await TestBackend.LinkDeviceAsync("android", "Offer test phone");
         using var phone = new ClientWebSocket();
         var inbox = new ConcurrentQueue<string?>();
+        var stale = new RTCPeerConnection();
         try
         {
             var (token, deviceId, _) = AuthService.Instance.LoadSession();
             await p2p.EnableAsync(deviceId, token!);
-            await TestBackend.WaitUntil(() => p2p.SignalingState == SignalingState.Connected);
             await phone.ConnectAsync(new Uri($"{backend.SignalingBaseUrl}/api/signaling/ws/{phoneId}?token={backend.Token}"), default);
             _ = Task.Run(async () =>
             {
@@ -83,7 +83,7 @@ public class P2PTests
                 new { type, target_device_id = deviceId, payload }), WebSocketMessageType.Text, true, default);
 
             // An offer left over from an earlier session, then the phone starts a new one as initiator of the key exchange.
-            await Signal("offer", new { sdp = new RTCPeerConnection().createOffer().sdp });
+            await Signal("offer", new { sdp = stale.createOffer().sdp });
             await Signal("key_exchange", new { session_public_key = P2PKeyManager.GenerateSessionKeyPair().PublicKeyHex });
             await TestBackend.WaitUntil(() => inbox.Contains("key_exchange_response")
                 && p2p.Connections.TryGetValue(phoneId, out var c) && c.PeerConnection != null);
@@ -92,6 +92,7 @@ public class P2PTests
         }
         finally
         {
+            stale.close();
             await p2p.DisableAsync();
         }
     }
