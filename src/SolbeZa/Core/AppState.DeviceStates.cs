@@ -199,10 +199,10 @@ namespace SolbeZa.Core {
                         transferInfo.IsComplete = true;
                         Task.Delay(1000).ContinueWith(t => Application.Current?.Dispatcher.BeginInvoke(() => {
                             ActiveTransfers.Remove(transferInfo);
-                            SendMessageToDevice("requestFileList", new d<string>(CurrentFilePath), WebSocketServerType.Files);
+                            SendMessageToDevice("requestFileList", new FileListRequest<string>(CurrentFilePath), WebSocketServerType.Files);
                         }));
                     } else {
-                        SendMessageToDevice("requestFileList", new d<string>(CurrentFilePath), WebSocketServerType.Files);
+                        SendMessageToDevice("requestFileList", new FileListRequest<string>(CurrentFilePath), WebSocketServerType.Files);
                     }
                 });
             };
