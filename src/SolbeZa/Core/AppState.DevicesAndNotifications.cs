@@ -336,7 +336,7 @@ namespace SolbeZa.Core
                 {
                     await Task.Delay(6000, cts.Token);
                     var peerDisconnected = _p2pDisconnectedPeerIds.TryGetValue(peerId, out var disconnectedAt) &&
-                        disconnectedAt >= DateTime.Now.AddSeconds(-12);
+                        disconnectedAt >= DateTime.Now - P2PUiDisconnectGracePeriod;
                     var stillNoConnectedState = GetConnectedDeviceStateByP2PPeerId(peerId) == null;
 
                     RunOnUiThread(() =>

@@ -374,22 +374,21 @@ public sealed partial class AppState : INotifyPropertyChanged
         {
             try
             {
-                const int batchSize = 120;
-                for (var index = 0; index < photoIds.Length; index += batchSize)
+                for (var index = 0; index < photoIds.Length; index += OpenAlbumThumbnailBatchSize)
                 {
                     cts.Token.ThrowIfCancellationRequested();
                     if (!string.Equals(CurrentAlbumId, albumId, StringComparison.Ordinal))
                         return;
 
-                    var batch = photoIds.Skip(index).Take(batchSize).ToArray();
-                    Trace.WriteLine($"[AppState] Requesting thumbnail batch {(index / batchSize) + 1} size={batch.Length} for album {albumId}");
+                    var batch = photoIds.Skip(index).Take(OpenAlbumThumbnailBatchSize).ToArray();
+                    Trace.WriteLine($"[AppState] Requesting thumbnail batch {(index / OpenAlbumThumbnailBatchSize) + 1} size={batch.Length} for album {albumId}");
                     SendMessageToDevice("requestThumbnails", new
                     {
                         albumId = albumId,
                         photoIds = batch
                     }, WebSocketServerType.Photos);
 
-                    if (index + batchSize < photoIds.Length)
+                    if (index + OpenAlbumThumbnailBatchSize < photoIds.Length)
                         await Task.Delay(OpenAlbumThumbnailBatchDelay, cts.Token);
                 }
             }
@@ -448,13 +447,12 @@ public sealed partial class AppState : INotifyPropertyChanged
         {
             try
             {
-                const int batchSize = 120;
                 var index = 0;
 
                 while (index < photos.Count)
                 {
                     cts.Token.ThrowIfCancellationRequested();
-                    var batch = photos.Skip(index).Take(batchSize).ToArray();
+                    var batch = photos.Skip(index).Take(AlbumUiBatchSize).ToArray();
                     await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                     {
                         if (!string.Equals(CurrentAlbumId, albumId, StringComparison.Ordinal))
@@ -470,7 +468,7 @@ public sealed partial class AppState : INotifyPropertyChanged
                     if (index + batch.Length < photos.Count)
                         await Task.Delay(1, cts.Token);
 
-                    index += batchSize;
+                    index += AlbumUiBatchSize;
                 }
             }
             catch (OperationCanceledException)
