@@ -83,9 +83,9 @@ public sealed class AuthService
     /// </summary>
     public async Task<int> LinkDeviceAsync(string token)
     {
-        string deviceUuid;
-        try { deviceUuid = P2PKeyManager.Instance.GetSigningPublicKeyHex(); }
-        catch { deviceUuid = $"windows_{Guid.NewGuid()}"; }
+        string publicKey;
+        try { publicKey = P2PKeyManager.Instance.GetSigningPublicKeyHex(); }
+        catch { publicKey = $"windows_{Guid.NewGuid()}"; }
 
         var existingDeviceId = SettingsStore.GetInt("p2pDeviceId", 0);
         var metadata = DeviceMetadataProvider.GetCurrent();
@@ -94,7 +94,7 @@ public sealed class AuthService
         {
             Platform = metadata.Platform,
             DisplayName = metadata.DeviceName,
-            PublicKey = deviceUuid,
+            PublicKey = publicKey,
             DeviceModel = metadata.DeviceModel,
             OsVersion = metadata.OsVersion,
             DeviceManufacturer = metadata.DeviceManufacturer,

@@ -31,13 +31,13 @@ public sealed class ActionNameConverter : IValueConverter
         ["отклонить"] = "Decline"
     };
 
-    public object Convert(object value, Type t, object p, System.Globalization.CultureInfo c)
+    public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
     {
         if (value is not string action || string.IsNullOrEmpty(action)) return "";
 
         return _map.TryGetValue(action.Trim(), out string? mapped) ? mapped : action;
     }
 
-    public object ConvertBack(object v, Type t, object p, System.Globalization.CultureInfo c)
+    public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         => Binding.DoNothing;
 }

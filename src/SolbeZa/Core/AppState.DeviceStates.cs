@@ -238,7 +238,7 @@ namespace SolbeZa.Core {
                     if (state != null) {
                         // Don't remove P2P-only connections on a WS disconnect.
                         if (!state.P2PDeviceId.HasValue) {
-                            RemoveConnectedDeviceState(deviceKey, preserveReplacement: null);
+                            RemoveConnectedDeviceState(deviceKey, preferredReplacement: null);
                         }
                     }
                 });
@@ -251,7 +251,7 @@ namespace SolbeZa.Core {
                             .Any(kv => kv.Value.State == P2PSessionState.Connected);
                         if (CurrentConnectionType == ConnectionType.P2P && p2pActive) return;
                         foreach (var deviceKey in _connectedDeviceItemsSource.Where(state => !state.P2PDeviceId.HasValue).Select(s => s.DeviceKey).ToArray()) {
-                            RemoveConnectedDeviceState(deviceKey, preserveReplacement: null);
+                            RemoveConnectedDeviceState(deviceKey, preferredReplacement: null);
                         }
                         if (ActiveDeviceState != null) {
                             CurrentConnectionType = ConnectionType.None;

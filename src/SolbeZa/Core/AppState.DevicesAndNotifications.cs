@@ -25,7 +25,7 @@ namespace SolbeZa.Core
 {
     public sealed partial class AppState : INotifyPropertyChanged
     {
-        private void RemoveConnectedDeviceState(string deviceKey, ConnectedDeviceState? preserveReplacement = null)
+        private void RemoveConnectedDeviceState(string deviceKey, ConnectedDeviceState? preferredReplacement = null)
         {
             if (!_connectedDevices.TryGetValue(deviceKey, out var state))
             {
@@ -45,7 +45,7 @@ namespace SolbeZa.Core
 
             if (ReferenceEquals(state, ActiveDeviceState) || string.Equals(_activeDeviceKey, deviceKey, StringComparison.Ordinal))
             {
-                var replacement = preserveReplacement ?? _connectedDeviceItemsSource.FirstOrDefault();
+                var replacement = preferredReplacement ?? _connectedDeviceItemsSource.FirstOrDefault();
                 _activeDeviceKey = replacement?.DeviceKey;
                 RefreshActiveDeviceBindings();
                 UpdatePhotosCacheForActiveDevice();

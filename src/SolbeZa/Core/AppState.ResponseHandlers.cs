@@ -180,12 +180,12 @@ public sealed partial class AppState : INotifyPropertyChanged
                 var id = el.TryGetProperty("id", out var iid)
                     ? (iid.ValueKind is JsonValueKind.String ? iid.GetString() : iid.GetRawText().Trim('"')) ?? ""
                     : "";
-                var th = el.TryGetProperty("thumbnail", out var tth) && tth.ValueKind is JsonValueKind.String
-                    ? tth.GetString() ?? ""
+                var thumbnail = el.TryGetProperty("thumbnail", out var thumbnailEl) && thumbnailEl.ValueKind is JsonValueKind.String
+                    ? thumbnailEl.GetString() ?? ""
                     : "";
-                return (id, th);
+                return (id, thumbnail);
             })
-            .Where(t => !string.IsNullOrEmpty(t.id) && !string.IsNullOrEmpty(t.th))
+            .Where(t => !string.IsNullOrEmpty(t.id) && !string.IsNullOrEmpty(t.thumbnail))
             .ToList();
 
         Trace.WriteLine($"[AppState] HandleThumbnailsList albumId='{albumId}' count={thumbnails.Count}");

@@ -267,8 +267,8 @@ public partial class P2PView : UserControl
         }
         else
         {
-            var (token, userId, _) = AuthService.Instance.LoadSession();
-            if (string.IsNullOrEmpty(token) || userId == 0)
+            var (token, deviceId, _) = AuthService.Instance.LoadSession();
+            if (string.IsNullOrEmpty(token) || deviceId == 0)
             {
                 ShowError("Please sign in first.");
                 return;
@@ -280,7 +280,7 @@ public partial class P2PView : UserControl
 
             try
             {
-                await _p2p.EnableAsync(userId, token);
+                await _p2p.EnableAsync(deviceId, token);
             }
             catch (Exception ex)
             {
@@ -344,9 +344,9 @@ public partial class P2PView : UserControl
         try
         {
             P2PKeyManager.Instance.RotateSigningKey();
-            var (token, userId, _) = AuthService.Instance.LoadSession();
-            if (!string.IsNullOrEmpty(token) && userId > 0)
-                await AuthService.Instance.RegisterSigningKeyAsync(userId, token);
+            var (token, deviceId, _) = AuthService.Instance.LoadSession();
+            if (!string.IsNullOrEmpty(token) && deviceId > 0)
+                await AuthService.Instance.RegisterSigningKeyAsync(deviceId, token);
 
             RotateKeyStatus.Text = "✓ Key rotated successfully";
             RotateKeyStatus.Foreground = (System.Windows.Media.Brush)FindResource("GreenBrush");

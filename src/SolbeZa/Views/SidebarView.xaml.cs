@@ -65,20 +65,20 @@ namespace SolbeZa.Views
 
                 var panel = new DockPanel();
 
-                var iconRun = new TextBlock
+                var iconText = new TextBlock
                 {
                     Text  = tab.Icon(),
                     Style = (Style)FindResource("SidebarIconStyle")
                 };
 
-                var labelRun = new TextBlock
+                var labelText = new TextBlock
                 {
                     Text  = tab.DisplayName(),
                     Style = (Style)FindResource("SidebarLabelStyle")
                 };
 
-                panel.Children.Add(iconRun);
-                panel.Children.Add(labelRun);
+                panel.Children.Add(iconText);
+                panel.Children.Add(labelText);
                 btn.Content = panel;
 
                 var capturedTab = tab;
