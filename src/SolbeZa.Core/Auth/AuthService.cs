@@ -217,10 +217,9 @@ public sealed class AuthService
 
     private static string BuildIceServersUrl(string token)
     {
-        var clientVersion = AppVersionInfo.Current;
         return $"{BaseUrl}/signaling/ice-servers" +
                $"?token={Uri.EscapeDataString(token)}&platform=windows" +
-               $"&client_version={Uri.EscapeDataString(clientVersion)}&client_p2p_capabilities=ice_policy_v1,turns_443" +
+               $"&client_version={Uri.EscapeDataString(AppVersionInfo.Current)}&client_p2p_capabilities=ice_policy_v1,turns_443" +
                $"&network_profile=default";
     }
 

@@ -392,7 +392,7 @@ public sealed class P2PSessionManager : INotifyPropertyChanged
 
         if (payload.Value.TryGetProperty("signature", out var sigProp))
         {
-            var _ = Convert.FromHexString(sigProp.GetString() ?? "");
+            _ = Convert.FromHexString(sigProp.GetString() ?? "");
             _ = Convert.FromHexString(remotePubKeyHex);
         }
 
@@ -554,7 +554,7 @@ public sealed class P2PSessionManager : INotifyPropertyChanged
                             c.SubType = P2PConnectionSubType.Direct;
                 }
                 _signaling.SendIceCandidate(targetId, candidate.candidate,
-                    candidate.sdpMid ?? "0", (int)candidate.sdpMLineIndex);
+                    candidate.sdpMid ?? "0", candidate.sdpMLineIndex);
             }
             else
             {

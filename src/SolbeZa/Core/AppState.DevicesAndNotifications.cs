@@ -645,8 +645,7 @@ namespace SolbeZa.Core
 
         private static bool IsMarkAsReadActionName(string? actionName)
         {
-            var normalized = NormalizeActionName(actionName);
-            return string.Equals(normalized, "mark_as_read", StringComparison.Ordinal);
+            return string.Equals(NormalizeActionName(actionName), "mark_as_read", StringComparison.Ordinal);
         }
 
         private static string NormalizeActionName(string? actionName)

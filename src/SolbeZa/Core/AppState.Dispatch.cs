@@ -96,8 +96,7 @@ public sealed partial class AppState : INotifyPropertyChanged
                             $"[Notifications] Added nid={notif.Nid}; total={Notifications.Count}");
                         LogNotificationTrace(
                             $"ADDED nid={notif.Nid} title='{title}' body='{body}' totalAfter={Notifications.Count}");
-                        var iconUrl = app?.IconUrl;
-                        WindowsNotificationService.ShowAndroidNotification(notif, iconUrl);
+                        WindowsNotificationService.ShowAndroidNotification(notif, app?.IconUrl);
                     }
                     break;
                 }

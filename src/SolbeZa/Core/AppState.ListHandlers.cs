@@ -167,8 +167,7 @@ namespace SolbeZa.Core
 
         private void HandleAppIcons(JsonElement data)
         {
-            var dict = ParseAppIconsDict(data);
-            ApplyApps(dict);
+            ApplyApps(ParseAppIconsDict(data));
         }
 
         private void HandleAppIconsChunk(JsonElement data)
@@ -196,8 +195,7 @@ namespace SolbeZa.Core
                 _expectedAppIconChunks = total;
             }
 
-            var chunkDict = ParseAppIconsDict(data);
-            _appIconChunks[idx] = chunkDict;
+            _appIconChunks[idx] = ParseAppIconsDict(data);
 
             // Ha minden chunk megjött → összeröffentjük és alkalmazzuk
             if (_appIconChunks.Count == _expectedAppIconChunks)
@@ -458,9 +456,9 @@ namespace SolbeZa.Core
                 // Visszadobjuk a normál HandleMessage-be
                 HandleMessage(type, dataEl, () => GetDeviceKeyForPeer(peerId));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex; // swallow — sensitive P2P data, never log content
+                // swallow — sensitive P2P data, never log content
             }
         }
 

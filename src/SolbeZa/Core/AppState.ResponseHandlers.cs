@@ -474,7 +474,7 @@ public sealed partial class AppState : INotifyPropertyChanged
         var ip = mgr.LocalIPAddress ?? WebSocketServerManager.GetLocalIPAddress() ?? "127.0.0.1";
         var name = Uri.EscapeDataString(SettingsStore.Get("deviceName") ?? Environment.MachineName);
         var key = Uri.EscapeDataString(mgr.SymmetricKeyBase64 ?? "");
-        return $"solbeza://{ip}?mainPort={6996}&syncPort={6997}&photosPort={6998}&filesPort={6999}&name={name}&key={key}";
+        return $"solbeza://{ip}?mainPort=6996&syncPort=6997&photosPort=6998&filesPort=6999&name={name}&key={key}";
     }
 
     private void OnPropertyChanged([CallerMemberName] string? name = null)

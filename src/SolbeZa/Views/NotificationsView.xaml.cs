@@ -115,8 +115,7 @@ public partial class NotificationsView : UserControl
             notif = (cm.PlacementTarget as FrameworkElement)?.DataContext as AppNotification;
         if (notif == null) return;
 
-        var tag = mi.Tag as string;
-        switch (tag)
+        switch (mi.Tag as string)
         {
             case "mute-temporary":
                 AppState.Instance.TemporarilyMuteNotificationsForPackage(notif.Package);

@@ -81,10 +81,9 @@ namespace SolbeZa.Views
                 panel.Children.Add(labelText);
                 btn.Content = panel;
 
-                var capturedTab = tab;
                 btn.Click += (_, _) =>
                 {
-                    _state.SelectedTab = capturedTab;
+                    _state.SelectedTab = tab;
                     RefreshTabStyles();
                 };
 
@@ -159,13 +158,12 @@ namespace SolbeZa.Views
                     ? device.Hostname
                     : device.IpAddress;
 
-                string connText = _state.CurrentConnectionType switch
+                DeviceAddressText.Text = _state.CurrentConnectionType switch
                 {
                     ConnectionType.Local => "WebSocket",
                     ConnectionType.P2P   => GetP2PConnectionTypeText(),
                     _                    => addr
                 };
-                DeviceAddressText.Text = connText;
 
                 var (icon, fg, bg) = _state.CurrentConnectionType switch
                 {
@@ -257,8 +255,7 @@ namespace SolbeZa.Views
 
             LogPickerEvent($"DevicePicker switch requested: target='{target}', activeBefore='{_state.ActiveDeviceKey}'");
 
-            bool switched = _state.SwitchDevice(target);
-            if (!switched)
+            if (!_state.SwitchDevice(target))
             {
                 LogPickerEvent($"DevicePicker switch rejected: target='{target}', activeStill='{_state.ActiveDeviceKey}'");
                 SyncDevicePicker();
@@ -310,20 +307,17 @@ namespace SolbeZa.Views
                 return "WebSocket";
             }
 
-            if (activeDevice is ConnectedDeviceState connectedDevice)
+            if (activeDevice.P2PDeviceId.HasValue)
             {
-                if (connectedDevice.P2PDeviceId.HasValue)
+                var pType = P2PSessionManager.Instance.GetConnectionType(activeDevice.P2PDeviceId.Value);
+                if (pType == "WebSocket" || activeDevice.ConnectionType == ConnectionType.Local)
+                    return "WebSocket";
+                return pType switch
                 {
-                    var pType = P2PSessionManager.Instance.GetConnectionType(connectedDevice.P2PDeviceId.Value);
-                    if (pType == "WebSocket" || connectedDevice.ConnectionType == ConnectionType.Local)
-                        return "WebSocket";
-                    return pType switch
-                    {
-                        "P2P direct" => "P2P direct",
-                        "P2P relay" => "P2P relay",
-                        _ => "P2P"
-                    };
-                }
+                    "P2P direct" => "P2P direct",
+                    "P2P relay" => "P2P relay",
+                    _ => "P2P"
+                };
             }
 
             return "P2P";
