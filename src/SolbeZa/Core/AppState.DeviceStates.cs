@@ -24,7 +24,7 @@ namespace SolbeZa.Core {
         private readonly ConnectedDeviceState _emptyDeviceState = new("__empty__");
         private TabIdentifier _selectedTab = TabIdentifier.Qr;
 
-        // Notification toggle state (#73)
+        // Notification toggle state
         private readonly HashSet<string> _temporarilyMutedNotificationPackages = new(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, System.Threading.CancellationTokenSource> _notificationToggleTimeouts = new(StringComparer.OrdinalIgnoreCase);
 

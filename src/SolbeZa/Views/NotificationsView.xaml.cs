@@ -10,7 +10,7 @@ namespace SolbeZa.Views;
 
 /// <summary>
 /// Notification list view — flat (chronological) OR grouped by app (collapsible,
-/// MiUI-style "Dumb Bells (N)"). The flat ItemsControl is bound via XAML; the
+/// MIUI-style "Dumb Bells (N)"). The flat ItemsControl is bound via XAML; the
 /// grouped one is built imperatively from AppState.Notifications each time it's
 /// shown so collapse state can persist independently of item refetches.
 /// </summary>
