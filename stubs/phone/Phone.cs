@@ -28,7 +28,7 @@ public sealed class Phone : IAsyncDisposable
     readonly List<SmsConversation> _convs;
     readonly List<AppNotification> _notifs;
     readonly JsonObject _apps;
-    readonly ClientWebSocket?[] _ws = new ClientWebSocket?[4];
+    readonly ClientWebSocket?[] _ws = new ClientWebSocket?[Channels.Length];
     readonly SemaphoreSlim _gate = new(1, 1);
     readonly Dictionary<string, (string Path, MemoryStream Data)> _uploads = new();
     readonly Dictionary<string, byte[]?[]> _chunks = new();
@@ -71,7 +71,7 @@ public sealed class Phone : IAsyncDisposable
         var uri = new Uri(deeplink);
         var q = HttpUtility.ParseQueryString(uri.Query);
         _key = Convert.FromBase64String(q["key"]!.Replace(' ', '+'));
-        for (var i = 0; i < 4; i++)
+        for (var i = 0; i < Channels.Length; i++)
         {
             var ws = _ws[i] = new ClientWebSocket();
             await ws.ConnectAsync(new Uri($"ws://{uri.Host}:{q[Channels[i] + "Port"]}/?androidId={Uri.EscapeDataString(AndroidId)}"), default);
@@ -219,8 +219,8 @@ public sealed class Phone : IAsyncDisposable
                 signer.BlockUpdate(keys.PublicKeyDer, 0, keys.PublicKeyDer.Length);
                 _pc?.close();
                 var pc = _pc = new RTCPeerConnection();
-                _dc = new RTCDataChannel[4];
-                for (var i = 0; i < 4; i++)
+                _dc = new RTCDataChannel[Channels.Length];
+                for (var i = 0; i < Channels.Length; i++)
                 {
                     var dc = _dc[i] = await pc.createDataChannel(Channels[i], new RTCDataChannelInit { negotiated = true, id = (ushort)i });
                     dc.onmessage += (_, _, b) =>
