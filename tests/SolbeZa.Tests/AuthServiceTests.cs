@@ -51,6 +51,16 @@ public class AuthServiceTests
     }
 
     [Fact]
+    public async Task RenamingTheDeviceWithARefusedTokenThrows()
+    {
+        var backend = await TestBackend.GetAsync();
+        var deviceId = await TestBackend.LinkDeviceAsync("windows", "PC");
+
+        await AuthService.Instance.UpdateDeviceDisplayNameAsync(deviceId, backend.Token, "Desk PC");
+        await Assert.ThrowsAsync<Exception>(() => AuthService.Instance.UpdateDeviceDisplayNameAsync(deviceId, "expired", "Desk PC"));
+    }
+
+    [Fact]
     public async Task IceServersComeFromTheBackend()
     {
         var backend = await TestBackend.GetAsync();

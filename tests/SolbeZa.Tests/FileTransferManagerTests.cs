@@ -16,11 +16,14 @@ public class FileTransferManagerTests
         string? completedPath = null;
         Action<string, string> onComplete = (transferId, path) => { if (transferId == id) completedPath = path; };
         Transfers.OnTransferComplete += onComplete;
+        var before = Directory.GetFiles(Path.GetTempPath(), "solbeza-*.part");
         try
         {
+            Transfers.HandleInit(id, "file.bin", source.Length, checksum);
             Feed(id, source, checksum);
 
             Assert.Equal(source, File.ReadAllBytes(completedPath!));
+            Assert.Equal([completedPath], Directory.GetFiles(Path.GetTempPath(), "solbeza-*.part").Except(before));
         }
         finally
         {

@@ -148,7 +148,9 @@ public sealed class AuthService
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
         request.Content = JsonContent.Create(body);
 
-        await _http.SendAsync(request);
+        var response = await _http.SendAsync(request);
+        if (!response.IsSuccessStatusCode)
+            throw new Exception($"UpdateDeviceDisplayName failed: {(int)response.StatusCode}");
     }
 
     // ── Session refresh (re-login if credentials are saved) ───────────────────

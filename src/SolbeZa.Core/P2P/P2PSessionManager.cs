@@ -153,8 +153,9 @@ public sealed class P2PSessionManager : INotifyPropertyChanged
                 {
                     await AuthService.Instance.RegisterSigningKeyAsync(deviceId, refreshed);
                 }
-                catch
+                catch (Exception retryEx)
                 {
+                    Log("RegisterSigningKey failed after token refresh: " + retryEx.Message);
                 }
             }
         }
@@ -210,6 +211,8 @@ public sealed class P2PSessionManager : INotifyPropertyChanged
         Log($"ConnectTo requested for target={targetDeviceId}");
 
         var keyPair = P2PKeyManager.GenerateSessionKeyPair();
+        if (_pendingKeys.TryRemove(targetDeviceId, out var stalePair))
+            stalePair.Ecdh.Dispose();
         _pendingKeys[targetDeviceId] = new P256.SessionKeyPair(keyPair.Ecdh, keyPair.PublicKeyDer, keyPair.PublicKeyHex);
 
         var signature = P2PKeyManager.Instance.Sign(keyPair.PublicKeyDer);
@@ -400,6 +403,7 @@ public sealed class P2PSessionManager : INotifyPropertyChanged
         var ourKeys = P2PKeyManager.GenerateSessionKeyPair();
         var remotePubKeyDer = Convert.FromHexString(remotePubKeyHex);
         var sessionKey = DeriveSessionKey(ourKeys.Ecdh, remotePubKeyDer);
+        ourKeys.Ecdh.Dispose();
 
         var conn = EnsureConnection(from);
         conn.SessionKey = sessionKey;
@@ -429,6 +433,7 @@ public sealed class P2PSessionManager : INotifyPropertyChanged
         var remotePubKeyDer = Convert.FromHexString(remotePubKeyHex);
         var sessionKey = DeriveSessionKey(pendingKeyPair.Ecdh, remotePubKeyDer);
         _pendingKeys.TryRemove(from, out _);
+        pendingKeyPair.Ecdh.Dispose();
 
         var conn = EnsureConnection(from);
         conn.SessionKey = sessionKey;

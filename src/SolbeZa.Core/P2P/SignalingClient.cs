@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Net.WebSockets;
@@ -44,23 +45,24 @@ public sealed class SignalingClient : INotifyPropertyChanged, IAsyncDisposable
         private set { _state = value; OnPropertyChanged(nameof(State)); }
     }
 
+    private readonly object _presenceLock = new();
     private HashSet<int> _onlineDevices = new();
     public IReadOnlySet<int> OnlineDevices => _onlineDevices;
 
-    private Dictionary<int, string> _deviceNames = new();
+    private ConcurrentDictionary<int, string> _deviceNames = new();
     public IReadOnlyDictionary<int, string> DeviceNames => _deviceNames;
 
     /// <summary>
     /// Platform of each known device, as reported by the signaling server.
     /// </summary>
-    private Dictionary<int, string> _devicePlatforms = new();
+    private ConcurrentDictionary<int, string> _devicePlatforms = new();
     public IReadOnlyDictionary<int, string> DevicePlatforms => _devicePlatforms;
 
     public event Action<SignalingIncoming>? OnMessage;
     public event Action<int, bool>? OnDevicePresence;
     public event PropertyChangedEventHandler? PropertyChanged;
 
-    private readonly Dictionary<int, CancellationTokenSource> _offlineDebounceTimers = new();
+    private readonly ConcurrentDictionary<int, CancellationTokenSource> _offlineDebounceTimers = new();
 
     public Task ConnectAsync(int deviceId, string token)
     {
@@ -89,7 +91,10 @@ public sealed class SignalingClient : INotifyPropertyChanged, IAsyncDisposable
         }
         State = SignalingState.Disconnected;
         CancelAllOfflineDebounceTimers();
-        _onlineDevices.Clear();
+        lock (_presenceLock)
+        {
+            _onlineDevices.Clear();
+        }
         OnPropertyChanged(nameof(OnlineDevices));
     }
 
@@ -185,6 +190,7 @@ public sealed class SignalingClient : INotifyPropertyChanged, IAsyncDisposable
         previousCts?.Cancel();
         previousCts?.Dispose();
         var ct = cts.Token;
+        ClientWebSocket? socket = null;
 
         try
         {
@@ -194,7 +200,7 @@ public sealed class SignalingClient : INotifyPropertyChanged, IAsyncDisposable
                 throw new InvalidOperationException("Missing auth token for signaling");
             }
 
-            var socket = new ClientWebSocket();
+            socket = new ClientWebSocket();
             var builder = new UriBuilder($"{SignalingBaseUrl}/api/signaling/ws/{_deviceId}")
             {
                 Query = $"token={Uri.EscapeDataString(authToken)}&protocol_version=1"
@@ -229,11 +235,13 @@ public sealed class SignalingClient : INotifyPropertyChanged, IAsyncDisposable
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested || generation != Volatile.Read(ref _connectGeneration))
         {
+            if (socket != _ws) socket?.Dispose();
             Log("Connect canceled");
             return;
         }
         catch (Exception ex)
         {
+            if (socket != _ws) socket?.Dispose();
             if (generation != Volatile.Read(ref _connectGeneration))
             {
                 return;
@@ -394,8 +402,12 @@ public sealed class SignalingClient : INotifyPropertyChanged, IAsyncDisposable
             }
         }
 
-        var oldOnline = _onlineDevices;
-        _onlineDevices = newOnline;
+        HashSet<int> oldOnline;
+        lock (_presenceLock)
+        {
+            oldOnline = _onlineDevices;
+            _onlineDevices = newOnline;
+        }
         Log($"DevicesOnline received: count={_onlineDevices.Count}, payload={payload.GetRawText()}");
         OnPropertyChanged(nameof(OnlineDevices));
         OnPropertyChanged(nameof(DeviceNames));
@@ -413,7 +425,10 @@ public sealed class SignalingClient : INotifyPropertyChanged, IAsyncDisposable
         if (online)
         {
             CancelOfflineDebounceTimer(deviceId);
-            _onlineDevices.Add(deviceId);
+            lock (_presenceLock)
+            {
+                _onlineDevices.Add(deviceId);
+            }
             if (payload.TryGetProperty("display_name", out var nameEl))
             {
                 var name = nameEl.GetString();
@@ -656,6 +671,8 @@ public sealed class SignalingClient : INotifyPropertyChanged, IAsyncDisposable
                     PruneRecentIceFingerprintsLocked();
                     if (_pendingIceMessages.First == null)
                     {
+                        // Let the next candidate start a new drain; this task is not completed yet.
+                        _iceDrainTask = null;
                         return;
                     }
 
@@ -792,7 +809,11 @@ public sealed class SignalingClient : INotifyPropertyChanged, IAsyncDisposable
         }
 
         CancelOfflineDebounceTimer(sourceId);
-        var added = _onlineDevices.Add(sourceId);
+        bool added;
+        lock (_presenceLock)
+        {
+            added = _onlineDevices.Add(sourceId);
+        }
         if (msg.Payload is { ValueKind: JsonValueKind.Object } payload)
         {
             if (payload.TryGetProperty("display_name", out var nameEl))
@@ -838,9 +859,13 @@ public sealed class SignalingClient : INotifyPropertyChanged, IAsyncDisposable
             try
             {
                 await Task.Delay(TimeSpan.FromMilliseconds(2500), cts.Token);
-                _offlineDebounceTimers.Remove(deviceId);
+                _offlineDebounceTimers.TryRemove(KeyValuePair.Create(deviceId, cts));
 
-                _onlineDevices.Remove(deviceId);
+                lock (_presenceLock)
+                {
+                    // A new set, so that a reader going through the old one is not disturbed.
+                    _onlineDevices = new HashSet<int>(_onlineDevices.Where(id => id != deviceId));
+                }
                 if (payload.TryGetProperty("display_name", out var nameEl))
                 {
                     var name = nameEl.GetString();
@@ -870,10 +895,7 @@ public sealed class SignalingClient : INotifyPropertyChanged, IAsyncDisposable
             }
             finally
             {
-                if (_offlineDebounceTimers.TryGetValue(deviceId, out var activeCts) && ReferenceEquals(activeCts, cts))
-                {
-                    _offlineDebounceTimers.Remove(deviceId);
-                }
+                _offlineDebounceTimers.TryRemove(KeyValuePair.Create(deviceId, cts));
                 cts.Dispose();
             }
         });
@@ -881,7 +903,7 @@ public sealed class SignalingClient : INotifyPropertyChanged, IAsyncDisposable
 
     private void CancelOfflineDebounceTimer(int deviceId)
     {
-        if (_offlineDebounceTimers.Remove(deviceId, out var cts))
+        if (_offlineDebounceTimers.TryRemove(deviceId, out var cts))
         {
             cts.Cancel();
             cts.Dispose();

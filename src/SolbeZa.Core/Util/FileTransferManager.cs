@@ -31,6 +31,12 @@ public sealed class FileTransferManager
     {
         var tempPath = Path.Combine(Path.GetTempPath(), $"solbeza-{Guid.NewGuid():N}.part");
         var info = new FileTransferInfo { Id = id, Name = name, Size = size };
+        if (_downloads.TryRemove(id, out var restarted))
+        {
+            restarted.File.Dispose();
+            restarted.Hash.Dispose();
+            File.Delete(restarted.TempPath);
+        }
         _downloads[id] = new Download(info, checksum, tempPath, File.Create(tempPath), IncrementalHash.CreateHash(HashAlgorithmName.SHA256));
         OnTransferStarted?.Invoke(info);
     }
