@@ -26,7 +26,7 @@ namespace SolbeZa.Core {
 
         // Notification toggle state
         private readonly HashSet<string> _temporarilyMutedNotificationPackages = new(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, System.Threading.CancellationTokenSource> _notificationToggleTimeouts = new(StringComparer.OrdinalIgnoreCase);
+        private readonly ConcurrentDictionary<string, System.Threading.CancellationTokenSource> _notificationToggleTimeouts = new(StringComparer.OrdinalIgnoreCase);
 
         // SMS chunking: collect SMS messages from multiple chunks before creating conversations
         private readonly Dictionary<int, List<SmsConversation>> _smsChunks = new();

@@ -677,7 +677,7 @@ namespace SolbeZa.Core
                 if (string.Equals(normalizedTitle, normalizedDisplayName, StringComparison.OrdinalIgnoreCase))
                     score += 120;
                 else if (normalizedTitle.Contains(normalizedDisplayName, StringComparison.OrdinalIgnoreCase) ||
-                         normalizedDisplayName.Contains(normalizedTitle, StringComparison.OrdinalIgnoreCase))
+                         (!string.IsNullOrEmpty(normalizedTitle) && normalizedDisplayName.Contains(normalizedTitle, StringComparison.OrdinalIgnoreCase)))
                 {
                     score += 90;
                 }
@@ -689,7 +689,7 @@ namespace SolbeZa.Core
                 if (string.Equals(notificationPreview, conversationPreview, StringComparison.OrdinalIgnoreCase))
                     score += 90;
                 else if (notificationPreview.Contains(conversationPreview, StringComparison.OrdinalIgnoreCase) ||
-                         conversationPreview.Contains(notificationPreview, StringComparison.OrdinalIgnoreCase))
+                         (!string.IsNullOrEmpty(notificationPreview) && conversationPreview.Contains(notificationPreview, StringComparison.OrdinalIgnoreCase)))
                 {
                     score += 60;
                 }

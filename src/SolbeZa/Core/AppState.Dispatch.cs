@@ -373,8 +373,9 @@ public sealed partial class AppState : INotifyPropertyChanged
 
             UpsertSmsMessage(message);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            System.Diagnostics.Trace.WriteLine($"[AppState] newSms dropped: {ex.Message}");
         }
     }
 
@@ -402,8 +403,9 @@ public sealed partial class AppState : INotifyPropertyChanged
 
             RefreshSmsConversation(conv, null);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            System.Diagnostics.Trace.WriteLine($"[AppState] smsSent not applied: {ex.Message}");
         }
     }
 

@@ -397,10 +397,9 @@ public sealed partial class AppState : INotifyPropertyChanged
             }
             finally
             {
-                if (ReferenceEquals(_activeAlbumThumbnailRequestCts, cts))
+                if (Interlocked.CompareExchange(ref _activeAlbumThumbnailRequestCts, null, cts) == cts)
                 {
-                    _activeAlbumThumbnailRequestCts.Dispose();
-                    _activeAlbumThumbnailRequestCts = null;
+                    cts.Dispose();
                 }
             }
         });
@@ -408,18 +407,13 @@ public sealed partial class AppState : INotifyPropertyChanged
 
     private void CancelAlbumUiPopulation()
     {
-        if (_albumUiPopulationCts != null)
-        {
-            _albumUiPopulationCts.Cancel();
-            _albumUiPopulationCts.Dispose();
-            _albumUiPopulationCts = null;
-        }
+        // Cancel only: the task still reads its token, and disposes the source itself when it ends first.
+        Interlocked.Exchange(ref _albumUiPopulationCts, null)?.Cancel();
     }
 
     private void CancelActiveAlbumThumbnailRequests()
     {
-        if (_activeAlbumThumbnailRequestCts != null)
-            _activeAlbumThumbnailRequestCts.Cancel();
+        Interlocked.Exchange(ref _activeAlbumThumbnailRequestCts, null)?.Cancel();
     }
     
     private void PopulateCurrentAlbumPhotos(string albumId, IReadOnlyList<PhotoItem> photos)
@@ -476,10 +470,9 @@ public sealed partial class AppState : INotifyPropertyChanged
             }
             finally
             {
-                if (ReferenceEquals(_albumUiPopulationCts, cts))
+                if (Interlocked.CompareExchange(ref _albumUiPopulationCts, null, cts) == cts)
                 {
-                    _albumUiPopulationCts.Dispose();
-                    _albumUiPopulationCts = null;
+                    cts.Dispose();
                 }
             }
         });

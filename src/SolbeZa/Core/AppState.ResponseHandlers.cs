@@ -387,16 +387,15 @@ public sealed partial class AppState : INotifyPropertyChanged
             }
             finally
             {
-                _notificationToggleTimeouts.Remove(packageName);
+                _notificationToggleTimeouts.TryRemove(KeyValuePair.Create(packageName, cts));
             }
         });
     }
 
     private void CancelNotificationToggleTimeout(string packageName)
     {
-        if (_notificationToggleTimeouts.TryGetValue(packageName, out var cts))
+        if (_notificationToggleTimeouts.TryRemove(packageName, out var cts))
         {
-            _notificationToggleTimeouts.Remove(packageName);
             cts.Cancel();
             cts.Dispose();
         }

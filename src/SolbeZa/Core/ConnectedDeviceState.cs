@@ -427,7 +427,7 @@ namespace SolbeZa.Core
                         return;
                     }
 
-                    _notificationToggleTimeouts.Remove(packageName);
+                    _notificationToggleTimeouts.TryRemove(packageName, out _);
 
                     var item = AndroidApps.FirstOrDefault(item => item.PackageName == packageName);
                     if (item is null || !item.IsNotificationTogglePending)

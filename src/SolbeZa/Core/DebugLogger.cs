@@ -14,6 +14,7 @@ namespace SolbeZa.Core
         private const int MaxLogs = 500;
         private static readonly string LogDirectory = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "SolbeZa", "logs");
         private static readonly string LogFilePath = System.IO.Path.Combine(LogDirectory, "runtime.log");
+        private static readonly object LogFileLock = new object();
 
         public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -46,7 +47,10 @@ namespace SolbeZa.Core
             {
                 System.IO.Directory.CreateDirectory(LogDirectory);
                 var line = $"{DateTime.Now:O} [{category}] {level}: {message}{Environment.NewLine}";
-                System.IO.File.AppendAllText(LogFilePath, line, Encoding.UTF8);
+                lock (LogFileLock)
+                {
+                    System.IO.File.AppendAllText(LogFilePath, line, Encoding.UTF8);
+                }
             }
             catch
             {

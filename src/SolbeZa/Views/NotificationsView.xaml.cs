@@ -166,7 +166,7 @@ public partial class NotificationsView : UserControl
             {
                 // 50ms debounce — wait until further CollectionChanged events stop firing.
                 await Task.Delay(50, cts.Token);
-                var notifications = AppState.Instance.Notifications.ToList();   // snapshot
+                var notifications = await Dispatcher.InvokeAsync(() => AppState.Instance.Notifications.ToList());   // snapshot, on the UI thread that changes it
                 var groups = await Task.Run(() => notifications
                     .GroupBy(n => n.Package)
                     .Select(g => new NotificationGroupVM

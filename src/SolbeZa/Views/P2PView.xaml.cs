@@ -17,6 +17,7 @@ public partial class P2PView : UserControl
     {
         InitializeComponent();
         Loaded += OnLoaded;
+        Unloaded += (_, _) => _p2p.PropertyChanged -= OnP2PChanged;
     }
 
     private void OnLoaded(object sender, RoutedEventArgs e)

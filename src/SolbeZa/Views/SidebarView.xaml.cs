@@ -381,7 +381,10 @@ namespace SolbeZa.Views
                 return;
 
             if (string.Equals(selectedKey, _state.ActiveDeviceKey, StringComparison.Ordinal))
+            {
+                _pendingSelectedDeviceKey = null;
                 return;
+            }
 
             _pendingSelectedDeviceKey = selectedKey;
 
